@@ -18,7 +18,7 @@ namespace Backend.Tests
             _standIn = standIn;
         }
 
-        static bool WaitFor(Func<bool> done, int seconds)
+        internal static bool WaitFor(Func<bool> done, int seconds)
         {
             for (Stopwatch clock = Stopwatch.StartNew(); !done() && clock.Elapsed.TotalSeconds < seconds; )
                 Thread.Sleep(500);

@@ -129,7 +129,7 @@ namespace eShop5Config
             bool isInstall = true;
             try
             {
-                ServiceController service = new ServiceController("ServiceName");
+                ServiceController service = new ServiceController("eShop5BigDataHelper");
 
                 AssemblyInstaller ins = new AssemblyInstaller();
                 ins.UseNewContext = true;
