@@ -68,7 +68,8 @@ namespace System.ServiceProcess
             get
             {
                 int pid;
-                if (!File.Exists(LockFile) || !int.TryParse(File.ReadAllText(LockFile).Trim(), out pid))
+                string lockFile = LockFile;
+                if (!File.Exists(lockFile) || !int.TryParse(File.ReadAllText(lockFile).Trim(), out pid))
                     return 0;
                 try
                 {
@@ -94,9 +95,9 @@ namespace System.ServiceProcess
         {
             if (Pid != 0)
                 throw new InvalidOperationException("Cannot start service " + ServiceName + ": it is running.");
-            string exe = Exe;
-            File.Delete(LockFile);
-            Process.Start(new ProcessStartInfo("mono-service", "-d:" + Path.GetDirectoryName(exe) + " -l:" + LockFile + " " + exe) { UseShellExecute = false }).WaitForExit();
+            string exe = Exe, lockFile = LockFile;
+            File.Delete(lockFile);
+            Process.Start(new ProcessStartInfo("mono-service", "-d:" + Path.GetDirectoryName(exe) + " -l:" + lockFile + " " + exe) { UseShellExecute = false }).WaitForExit();
         }
 
         /// <summary>
