@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Timers;
@@ -29,7 +30,7 @@ namespace eShopBigDataHelper
         private int _allData=0;
         private List<Task> _tasks = new List<Task>();
         // Dictionary<TaskId,Pair<CancellationTokenSource,Task>>,用于记录正在处理的Task对象和其CancellationTokenSource对象
-        private Dictionary<string, KeyValuePair<CancellationTokenSource, Task>> _dicTasks;
+        private ConcurrentDictionary<string, KeyValuePair<CancellationTokenSource, Task>> _dicTasks;
         private static Global _global;
         private WorkQueue<string> _workQueue;
         private static object _sysRoot = new object();
@@ -70,7 +71,7 @@ namespace eShopBigDataHelper
         {
            // Toggles the flag: from false it becomes true, from true it becomes false.
            _isProcessing = !_isProcessing;
-           _dicTasks = new Dictionary<string, KeyValuePair<CancellationTokenSource, Task>>();
+           _dicTasks = new ConcurrentDictionary<string, KeyValuePair<CancellationTokenSource, Task>>();
         }
 
 
@@ -107,7 +108,7 @@ namespace eShopBigDataHelper
                       {
                           CancellationTokenSource cts = new CancellationTokenSource();
 
-                          // The key is a 32-character hex GUID, so it is unique per task and Add
+                          // The key is a 32-character hex GUID, so it is unique per task and TryAdd
                           // below does not collide.
                           string key = Guid.NewGuid().ToString().Replace("-","");   //task对应的key值
                           var obj = new KeyValuePair<string, string>(key, item);
@@ -127,7 +128,7 @@ namespace eShopBigDataHelper
                           // The entry is added after StartNew, so doWork may run before its key
                           // exists; its cancellation check then finds nothing and the work
                           // continues.
-                          _dicTasks.Add(key, new KeyValuePair<CancellationTokenSource, Task>(cts, t));
+                          _dicTasks.TryAdd(key, new KeyValuePair<CancellationTokenSource, Task>(cts, t));
                       }
 
                       if (Global.isDebug)

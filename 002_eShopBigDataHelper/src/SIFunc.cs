@@ -7,6 +7,8 @@ namespace eShopBigDataHelper
 {
     class SIFunc
     {
+        private static object _logLock = new object();
+
         /// <summary>
         /// 写Log
         /// </summary>
@@ -27,11 +29,15 @@ namespace eShopBigDataHelper
                     Directory.CreateDirectory(logPath);
                 }
                 //产生新档案,参数path:档案的绝对路径, mode:文件模式.  Append:开启现有的档案并将读取位置定位到档案尾, 如果档案不存在的话, 则建立新档; Write:指定系统应该建立新档, 而且假如档案已存在的话, 则覆盖旧档. access:档案的存取权限, Write:可以修改档案.
-                FileObj = new FileStream(logPath + DateTime.Now.ToString("yyyy-MM-dd") + "_eShop5Speed_Log.txt", FileMode.Append, FileAccess.Write);
-                WriterObj = new StreamWriter(FileObj);
-                WriterObj.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + strLog);
-                WriterObj.Close();
-                FileObj.Close();
+                //档案只许一个写入者, 多个线程依次写入
+                lock (_logLock)
+                {
+                    FileObj = new FileStream(logPath + DateTime.Now.ToString("yyyy-MM-dd") + "_eShop5Speed_Log.txt", FileMode.Append, FileAccess.Write);
+                    WriterObj = new StreamWriter(FileObj);
+                    WriterObj.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + strLog);
+                    WriterObj.Close();
+                    FileObj.Close();
+                }
             }
             catch
             {

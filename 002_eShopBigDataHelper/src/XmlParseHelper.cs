@@ -134,7 +134,7 @@ namespace eShopBigDataHelper
         public void DelProduct(string Db)
         {
             XmlNode productNode = SelectSingleNode("AppSet/ProductSet");
-            var  nodeList = productNode.ChildNodes;
+            var  nodeList = productNode.ChildNodes.Cast<XmlNode>().ToList();
             foreach ( XmlNode node in nodeList)
             {
                 var Key = GetNodeAttribute(node, "Key");
@@ -236,7 +236,7 @@ namespace eShopBigDataHelper
             {
                 if (debugNode.InnerText.Trim() != "" )
                 {
-                    int.TryParse(debugNode.InnerText.Trim(), out result);
+                    if (!int.TryParse(debugNode.InnerText.Trim(), out result)) result = 120;
                 }
             }
             return result;

@@ -35,8 +35,9 @@ namespace eShopBigDataHelper
             }
             catch (Exception ex)
             {
-                // Any failure ends the process with exit code 0, and the exception is not logged.
-                Environment.Exit(0);
+                // Any failure is logged and ends the process with a failure exit code.
+                SIFunc.Log(ex.Message);
+                Environment.Exit(1);
             }
         }
 
@@ -49,7 +50,8 @@ namespace eShopBigDataHelper
             _timer.Dispose();
             }
             catch (Exception ex) {
-                Environment.Exit(0);
+                SIFunc.Log(ex.Message);
+                Environment.Exit(1);
             }
         }
         protected override void OnStop()
@@ -57,16 +59,17 @@ namespace eShopBigDataHelper
             try
             {
                 base.OnStop();
-                // _myDeal is null if stop arrives before the one-second timer fires; the resulting
-                // exception takes the Exit path.
-                _myDeal.Stop();
+                // _myDeal is null if stop arrives before the one-second timer fires.
+                if (_myDeal != null)
+                    _myDeal.Stop();
                 _watcher.Close();
 
                 SIFunc.Log("服务停止...");
             }
             catch (Exception ex)
             {
-                Environment.Exit(0);
+                SIFunc.Log(ex.Message);
+                Environment.Exit(1);
             }
         }
     }
