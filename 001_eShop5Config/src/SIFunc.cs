@@ -19,6 +19,8 @@ namespace eShop5Config
     /// </summary>
     class SIFunc
     {
+        private static object _logLock = new object();
+
         public static bool Log(string strLog)
         {
             strLog = SIString.TryStr(strLog).Trim();
@@ -35,11 +37,15 @@ namespace eShop5Config
                 }
                 // One file per hour: a call at 14:05 on 3 March 2024 appends to
                 // Log_2024-03-03_14.txt, creating it if absent.
-                fs = new System.IO.FileStream(logPath + "Log_" + DateTime.Now.ToString("yyyy-MM-dd_HH") + ".txt", System.IO.FileMode.Append, System.IO.FileAccess.Write);
-                sw = new System.IO.StreamWriter(fs);
-                sw.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + strLog);
-                sw.Close();
-                fs.Close();
+                // The file allows one writer, so callers on several threads take turns.
+                lock (_logLock)
+                {
+                    fs = new System.IO.FileStream(logPath + "Log_" + DateTime.Now.ToString("yyyy-MM-dd_HH") + ".txt", System.IO.FileMode.Append, System.IO.FileAccess.Write);
+                    sw = new System.IO.StreamWriter(fs);
+                    sw.WriteLine(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + strLog);
+                    sw.Close();
+                    fs.Close();
+                }
             }
             catch
             {
@@ -92,11 +98,13 @@ namespace eShop5Config
             // Every status other than Stopped, including StartPending and Paused, is reported as
             // running.
             State state = State.Running;
-            ServiceController sc = new ServiceController(serviceName);
-            ServiceControllerStatus srvStatus = sc.Status;
-            if (srvStatus == ServiceControllerStatus.Stopped)
+            using (ServiceController sc = new ServiceController(serviceName))
             {
-                state = State.Stop;
+                ServiceControllerStatus srvStatus = sc.Status;
+                if (srvStatus == ServiceControllerStatus.Stopped)
+                {
+                    state = State.Stop;
+                }
             }
             return state;
         }
@@ -131,15 +139,16 @@ namespace eShop5Config
             {
                 ServiceController service = new ServiceController("eShop5BigDataHelper");
 
-                AssemblyInstaller ins = new AssemblyInstaller();
-                ins.UseNewContext = true;
-                ins.Path = filepath;
+                using (AssemblyInstaller ins = new AssemblyInstaller())
+                {
+                    ins.UseNewContext = true;
+                    ins.Path = filepath;
 
-                ins.Install(stateSaver);
-                // Commit runs only after Install succeeds; an exception from either skips Dispose
-                // and the start below.
-                ins.Commit(stateSaver);
-                ins.Dispose();
+                    ins.Install(stateSaver);
+                    // Commit runs only after Install succeeds; an exception from either skips the
+                    // start below.
+                    ins.Commit(stateSaver);
+                }
 
                 service.Start();
             }
@@ -152,13 +161,14 @@ namespace eShop5Config
             bool isUninstall = true;
             try
             {
-                AssemblyInstaller ins = new AssemblyInstaller();
-                ins.UseNewContext = true;
-                ins.Path = filepath;
-                // A null saved state is passed, so uninstall relies on the installers themselves
-                // rather than state from the install.
-                ins.Uninstall(null);
-                ins.Dispose();
+                using (AssemblyInstaller ins = new AssemblyInstaller())
+                {
+                    ins.UseNewContext = true;
+                    ins.Path = filepath;
+                    // A null saved state is passed, so uninstall relies on the installers
+                    // themselves rather than state from the install.
+                    ins.Uninstall(null);
+                }
             }
             catch (Exception) { isUninstall = false; }
             return isUninstall;
