@@ -115,11 +115,11 @@ namespace eShopBigDataHelper
 
                           Task t = Task.Factory.StartNew(stateObj =>
                               {
-                                  KeyValuePair<string, string> bObj = (KeyValuePair<string, string>)stateObj;
+                                  KeyValuePair<string, string> taskItem = (KeyValuePair<string, string>)stateObj;
                                  
                                   if (Global.isDebug)
-                                      SIFunc.Log("任务: " + bObj.Key);
-                                  doWork(bObj);
+                                      SIFunc.Log("任务: " + taskItem.Key);
+                                  doWork(taskItem);
                               }
                              , obj, cts.Token
                               );
@@ -196,12 +196,12 @@ namespace eShopBigDataHelper
         /// Processes one database: reads a batch of pending rows and runs the stored procedure for
         /// each row.
         /// </summary>
-        private void doWork(KeyValuePair<string, string> cancelTask)
+        private void doWork(KeyValuePair<string, string> taskItem)
         {
             //非正常状态退出
-            if (_dicTasks.ContainsKey(cancelTask.Key))
+            if (_dicTasks.ContainsKey(taskItem.Key))
             {
-                KeyValuePair<CancellationTokenSource, Task> cToken = (from n in _dicTasks where n.Key == cancelTask.Key select n).FirstOrDefault().Value;
+                KeyValuePair<CancellationTokenSource, Task> cToken = (from n in _dicTasks where n.Key == taskItem.Key select n).FirstOrDefault().Value;
                 if (cToken.Key != null && cToken.Key.IsCancellationRequested)
                 {
                     SIFunc.Log("任务取消...");
@@ -210,7 +210,7 @@ namespace eShopBigDataHelper
             }
 
             //正常处理过程
-            var conStr = cancelTask.Value;
+            var conStr = taskItem.Value;
             DAL dal = new DAL(conStr);
             var batchCountNum = 0;//批量处理条数
             try
@@ -225,9 +225,9 @@ namespace eShopBigDataHelper
                 var batchCount = Global.batchCount;
                 // A batch count that is not an integer falls back to 50 rows.
                 if (!int.TryParse(batchCount, out batchCountNum))
-                    dt = dal.GetProDataListDESC("50");
+                    dt = dal.GetProDataListASC("50");
                 else
-                    dt = dal.GetProDataListDESC(batchCount);
+                    dt = dal.GetProDataListASC(batchCount);
 
                 var dtCount = dt.Rows.Count;
                 if (dtCount > 0)

@@ -93,10 +93,10 @@ namespace eShopBigDataHelper
            // Because the union already contains the old strings, the merged list keeps old
            // databases even after they are removed from the file.
            var exceptList = Global.connStr.Except(tempConStr);   //旧表中独有的
-           var intersectList = tempConStr.Union(Global.connStr); //并集
+           var unionList = tempConStr.Union(Global.connStr); //并集
            
            Global.connStr.Clear();
-           Global.connStr.AddRange(exceptList.Union(intersectList));
+           Global.connStr.AddRange(exceptList.Union(unionList));
           
            Global.isDebug = helper.IsDebug();
            Global.batchCount = helper.BatchCount();

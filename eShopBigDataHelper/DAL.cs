@@ -36,7 +36,7 @@ namespace eShopBigDataHelper
             _dbHelper.SetSqlConn(conStr);
         }
 
-        public System.Data.DataTable GetProDataListDESC(string count = "50")
+        public System.Data.DataTable GetProDataListASC(string count = "50")
         {
             StringBuilder strSql = new StringBuilder();
 

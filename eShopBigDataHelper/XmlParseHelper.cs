@@ -231,12 +231,12 @@ namespace eShopBigDataHelper
         public int SqlTimeOut()
         {
             int result = 120;
-            XmlNode debugNode = SelectSingleNode("AppSet/SqlTimeOut");
-            if (debugNode != null)
+            XmlNode timeOutNode = SelectSingleNode("AppSet/SqlTimeOut");
+            if (timeOutNode != null)
             {
-                if (debugNode.InnerText.Trim() != "" )
+                if (timeOutNode.InnerText.Trim() != "" )
                 {
-                    if (!int.TryParse(debugNode.InnerText.Trim(), out result)) result = 120;
+                    if (!int.TryParse(timeOutNode.InnerText.Trim(), out result)) result = 120;
                 }
             }
             return result;
@@ -244,12 +244,12 @@ namespace eShopBigDataHelper
         public string BatchCount()
         {
             string result = "50";
-            XmlNode debugNode = SelectSingleNode("AppSet/BatchCount");
-            if (debugNode != null)
+            XmlNode batchCountNode = SelectSingleNode("AppSet/BatchCount");
+            if (batchCountNode != null)
             {
-                if (debugNode.InnerText.Trim() != "")
+                if (batchCountNode.InnerText.Trim() != "")
                 {
-                    result = debugNode.InnerText.Trim();
+                    result = batchCountNode.InnerText.Trim();
                 }
             } 
             return result;

@@ -27,14 +27,14 @@ namespace Backend.Tests
         }
 
         [Fact]
-        public void GetProDataListDESCGivesTheOldestPendingRowsFirst()
+        public void GetProDataListASCGivesTheOldestPendingRowsFirst()
         {
             string db = NewShop();
             _standIn.NewReceipt(db, "F3", "2026-03-01 10:00:00");
             _standIn.NewReceipt(db, "F1", "2026-01-01 10:00:00");
             _standIn.NewReceipt(db, "F2", "2026-02-01 10:00:00");
 
-            var rows = new DAL(_standIn.ConnStr(db)).GetProDataListDESC("2").Rows;
+            var rows = new DAL(_standIn.ConnStr(db)).GetProDataListASC("2").Rows;
             Assert.Equal(2, rows.Count);
             Assert.Equal("F1", rows[0]["flow_no"]);
             Assert.Equal("F2", rows[1]["flow_no"]);
@@ -98,8 +98,8 @@ namespace Backend.Tests
         public void AWrongPasswordOrAMissingDatabaseFailsTheConnection()
         {
             string db = NewShop();
-            Assert.Equal(18456, Assert.Throws<SqlException>(() => new DAL(_standIn.ConnStr(db, "wrong")).GetProDataListDESC()).Number);
-            Assert.Equal(4060, Assert.Throws<SqlException>(() => new DAL(_standIn.ConnStr("nosuchshop")).GetProDataListDESC()).Number);
+            Assert.Equal(18456, Assert.Throws<SqlException>(() => new DAL(_standIn.ConnStr(db, "wrong")).GetProDataListASC()).Number);
+            Assert.Equal(4060, Assert.Throws<SqlException>(() => new DAL(_standIn.ConnStr("nosuchshop")).GetProDataListASC()).Number);
         }
     }
 }
