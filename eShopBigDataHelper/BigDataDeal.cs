@@ -221,7 +221,7 @@ namespace eShopBigDataHelper
                 // _hasDeal and _allData are shared by all parallel tasks, so the progress log
                 // mixes counts from different databases.
                 _hasDeal = 0;
-                DataTable dt = new DataTable();
+                DataTable dt;
                 var batchCount = Global.batchCount;
                 // A batch count that is not an integer falls back to 50 rows.
                 if (!int.TryParse(batchCount, out batchCountNum))
